@@ -20,7 +20,7 @@ public sealed class FlexonBundleAttachment(string path,byte[] data,string mediaT
 
 public sealed class FlexonBundle(string documentName,JsonElement document,IReadOnlyList<FlexonBundleAttachment> attachments)
 {
-    public const string Profile="flexon-bundle/1";
+    const string Profile="flexon-bundle/1";
     public string DocumentName { get; }=documentName;
     /// <summary>
     /// A clone, so it stays valid after the caller's JsonDocument is disposed.

@@ -69,7 +69,7 @@ public class EngineJobTests : ScratchFolder
         var dry=await Engine.BuildBundleAsync(new(manifest,[],package,"Brotli","None",null,210000,BundleAttachmentMode.Marked,null!,1<<20,true));
         Assert.True(dry.Success,dry.Message);Assert.False(File.Exists(package));
         var built=await Engine.BuildBundleAsync(new(manifest,[],package,"Brotli","AesGcm","pw",100_000,BundleAttachmentMode.Marked,null!,1<<20,false));
-        Assert.True(built.Success,built.Message);
+        Assert.True(built.Success,built.Message);Assert.True((await Engine.InspectAsync(package,"pw")).IsBundle);
         var extracted=await Engine.ExtractBundleAsync(package,PathOf("out"),"pw",false);
         Assert.True(extracted.Success,extracted.Message);
         Assert.Equal(image,File.ReadAllBytes(PathOf("out/assets/cover.png")));
