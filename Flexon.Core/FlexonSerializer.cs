@@ -68,7 +68,6 @@ public static class FlexonSerializer
         if(payload.LongLength>options.MaxPayloadBytes)throw new InvalidDataException("The payload exceeds the maximum payload size.");
         bool encrypted=options.Encryption!=EncryptionAlgorithm.None;
         if(encrypted&&string.IsNullOrEmpty(options.Password))throw new ArgumentException("A password is required for encryption.",nameof(options));
-        if(encrypted&&options.KdfIterations<=0)throw new ArgumentOutOfRangeException(nameof(options),"KDF iterations must be positive.");
         var compressed=Compress(options.Compression,payload);
         var package=new byte[HeaderSize+compressed.Length+(encrypted?SaltSize+NonceSize+TagSize:0)];
         "FLXN"u8.CopyTo(package);package[4]=2;package[5]=(byte)(bundle?1:0);package[6]=(byte)options.Compression;package[7]=(byte)options.Encryption;
@@ -108,7 +107,7 @@ public static class FlexonSerializer
     }
 
     /// <summary>
-    /// Reads at most one byte past the bound, so a small package cannot inflate without limit.
+    /// Stops as soon as the output passes the bound, so a small package cannot inflate without limit.
     /// </summary>
     static byte[] Decompress(CompressionMethod method,byte[] body,long max)
     {
