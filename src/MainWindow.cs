@@ -239,12 +239,12 @@ public sealed class MainWindow : Window
             Row(L("Maximum MB per attachment"),maxMb),dryRun,replace}}));
         panel.Children.Add(Card("BUNDLE COMMANDS",new WrapPanel{Children={
             Btn("BUILD / DRY-RUN BUNDLE",async()=>{if(dryRun.IsChecked!=true&&!CanWrite(package.Text,replace.IsChecked==true))return;
-                // Rejects non-numeric input, zero and negative sizes before any request is built.
-                if(!long.TryParse(maxMb.Text,out var mb)||mb<1){SetStatus("Maximum attachment MB must be a positive whole number.",true);return;}
+                // Rejects non-numeric input, zero, negative and overflowing sizes before any request is built.
+                if(!long.TryParse(maxMb.Text,out var mb)||mb<1||mb>long.MaxValue/(1024*1024)){SetStatus("Maximum attachment MB must be a positive whole number.",true);return;}
                 // A blank base directory is passed as null. The mode is parsed case-insensitively
                 // from the combo text. The iterations come from settings, not from a page field.
-                // The checked multiplication turns 512 MB into 536,870,912 bytes and throws
-                // OverflowException rather than wrapping when the value is too large.
+                // The checked multiplication turns 512 MB into 536,870,912 bytes; the check above
+                // keeps it within a long.
                 var request=new BundleBuildRequest(manifest.Text,ParseAttachmentSpecs(binaries.Text),package.Text,compression.Text,encryption.Text,password.Password,settings.KdfIterations,Enum.Parse<BundleAttachmentMode>(mode.Text,true),string.IsNullOrWhiteSpace(baseDir.Text)?null:baseDir.Text,checked(mb*1024*1024),dryRun.IsChecked==true);
                 // Progress callbacks from the engine update the gauges, pet and status bar while
                 // the build runs.
@@ -258,10 +258,9 @@ public sealed class MainWindow : Window
         var input=Box("",720); var password=new PasswordBox{Width=280,Padding=new Thickness(10,7,10,7),Background=B("#0E1420"),Foreground=Brushes.White};var schema=Box("",720);var result=Output(430);
         panel.Children.Add(Card("TARGET PACKAGE",new StackPanel{Children={Row(L("FLEXON file"),input,Btn("BROWSE",()=>PickFile(input,"FLEXON|*.flexon|All files|*.*"),false)),Row(L("Password (if encrypted)"),password)}}));
         panel.Children.Add(Card("OPTIONAL SCHEMA",Row(L("JSON Schema"),schema,Btn("BROWSE",()=>PickFile(schema,"JSON Schema|*.json|All files|*.*"),false))));
-        // INSPECT serializes the engine's result to indented JSON. COPY SHA-256 waits for
-        // InspectAsync synchronously through GetAwaiter().GetResult(), and any exception only sets
-        // the status bar.
-        panel.Children.Add(Card("INSPECTION COMMANDS",new WrapPanel{Children={Btn("INSPECT PACKAGE",async()=>{try{var info=await engine.InspectAsync(input.Text,password.Password);result.Text=System.Text.Json.JsonSerializer.Serialize(info,new System.Text.Json.JsonSerializerOptions{WriteIndented=true});SetStatus("Package inspection complete.");}catch(Exception ex){SetStatus(ex.Message,true);result.Text=ex.Message;}}),Btn("VALIDATE SCHEMA",async()=>Show(result,await engine.ValidateAsync(input.Text,schema.Text,password.Password))),Btn("COPY SHA-256",()=>{try{Clipboard.SetText((engine.InspectAsync(input.Text,password.Password).GetAwaiter().GetResult()).Sha256);SetStatus("SHA-256 copied.");}catch(Exception ex){SetStatus(ex.Message,true);}},false)}}));
+        // INSPECT serializes the engine's result to indented JSON. COPY SHA-256 awaits
+        // InspectAsync, and any exception only sets the status bar.
+        panel.Children.Add(Card("INSPECTION COMMANDS",new WrapPanel{Children={Btn("INSPECT PACKAGE",async()=>{try{var info=await engine.InspectAsync(input.Text,password.Password);result.Text=System.Text.Json.JsonSerializer.Serialize(info,new System.Text.Json.JsonSerializerOptions{WriteIndented=true});SetStatus("Package inspection complete.");}catch(Exception ex){SetStatus(ex.Message,true);result.Text=ex.Message;}}),Btn("VALIDATE SCHEMA",async()=>Show(result,await engine.ValidateAsync(input.Text,schema.Text,password.Password))),Btn("COPY SHA-256",async()=>{try{Clipboard.SetText((await engine.InspectAsync(input.Text,password.Password)).Sha256);SetStatus("SHA-256 copied.");}catch(Exception ex){SetStatus(ex.Message,true);}},false)}}));
         panel.Children.Add(Card("EVIDENCE",result,480));return panel;
     }
     UIElement Security()
