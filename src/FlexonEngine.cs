@@ -225,7 +225,7 @@ public sealed class FlexonEngine : IBundleTransportAdapter
         // only.
         var desW=Stopwatch.StartNew();object? value=null;for(int i=0;i<rounds;i++){ct.ThrowIfCancellationRequested();value=FlexonSerializer.Deserialize(last!,new FlexonOptions{Password=password});}desW.Stop();
         // The elapsed time is floored at one microsecond so throughput never divides by zero.
-        var info=new FileInfo(input);long inb=info.Length;double sec=Math.Max(.000001,serW.Elapsed.TotalSeconds);
+        long inb=new FileInfo(input).Length;double sec=Math.Max(.000001,serW.Elapsed.TotalSeconds);
         // Ratio is output over input, 0 for an empty input. Throughput is in MiB/s: a 2 MiB input
         // over 10 rounds taking 4 s gives 20 / 4 = 5. Success means the last decode returned
         // non-null. The result is stored through SettingsStore.
@@ -383,7 +383,7 @@ public sealed class FlexonEngine : IBundleTransportAdapter
             if((File.Exists(probe)||Directory.Exists(probe))&&(File.GetAttributes(probe)&FileAttributes.ReparsePoint)!=0)throw new IOException("Reparse points are not allowed in bundle paths: "+probe);
             // The loop ends when no parent is left or the parent equals the current path, which is
             // what stops it at a root.
-            string? parent=Path.GetDirectoryName(probe);if(string.IsNullOrEmpty(parent)||parent==probe)break;probe=Path.GetDirectoryName(probe);
+            string? parent=Path.GetDirectoryName(probe);if(string.IsNullOrEmpty(parent)||parent==probe)break;probe=parent;
         }
     }
 

@@ -505,7 +505,7 @@ public sealed class MainWindow : Window
     static TextBlock T(string s,double z=14,FontWeight? w=null,string c="#F4F7FB")=>new(){Text=s,FontSize=z,FontWeight=w??FontWeights.Normal,Foreground=B(c),TextWrapping=TextWrapping.Wrap,Margin=new Thickness(7)};
     static TextBlock L(string s)=>new(){Text=s,Foreground=B("#AFC0D8"),Margin=new Thickness(7),VerticalAlignment=VerticalAlignment.Center};
     static TextBox Box(string text="",double width=640)=>new(){Text=text,Width=width,Margin=new Thickness(5)};
-    static TextBox Output(double h){var b=new TextBox{IsReadOnly=true,AcceptsReturn=true,TextWrapping=TextWrapping.Wrap,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,Height=h};return b;}
+    static TextBox Output(double h)=>new(){IsReadOnly=true,AcceptsReturn=true,TextWrapping=TextWrapping.Wrap,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,Height=h};
     /// <summary>
     /// The item list is copied once, and a selection not found in the list falls back to the first
     /// item.
@@ -518,12 +518,12 @@ public sealed class MainWindow : Window
     /// clicks; the finally block restores it even when the task throws.
     /// </summary>
     static Button Btn(string s,Func<Task> a,bool p=true){var b=new Button{Content=s,Style=(Style)System.Windows.Application.Current.FindResource(p?"PrimaryButtonStyle":"SecondaryButtonStyle")};b.Click+=async(_,_)=>{b.IsEnabled=false;var old=b.Content;b.Content="WORKING…";try{await a();}finally{b.Content=old;b.IsEnabled=true;}};return b;}
-    static CheckBox Check(string s,bool v){var c=new CheckBox{Content=s,IsChecked=v};return c;}
+    static CheckBox Check(string s,bool v)=>new(){Content=s,IsChecked=v};
     /// <summary>
     /// Builds a new brush on every call; ColorConverter throws on a string it cannot parse.
     /// </summary>
     static SolidColorBrush B(string h)=>new((Color)ColorConverter.ConvertFromString(h));
-    static DataGrid GridFor(System.Collections.IEnumerable s){var g=new DataGrid{ItemsSource=s,AutoGenerateColumns=false,IsReadOnly=true,CanUserAddRows=false,SelectionMode=DataGridSelectionMode.Single,MinHeight=180};return g;}
+    static DataGrid GridFor(System.Collections.IEnumerable s)=>new(){ItemsSource=s,AutoGenerateColumns=false,IsReadOnly=true,CanUserAddRows=false,SelectionMode=DataGridSelectionMode.Single,MinHeight=180};
     /// <summary>
     /// The binding path is a property name on the grid's row objects.
     /// </summary>
